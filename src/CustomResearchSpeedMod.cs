@@ -68,6 +68,14 @@ namespace CustomResearchSpeed
         /// </summary>
         public CustomResearchSpeed_GameComponent(Game game) { }
 
+        // The cost multiplier this game's research progress is scaled by, kept in the save.
+        public float appliedCostMultiplier = 1f;
+
+        public override void ExposeData()
+        {
+            Scribe_Values.Look(ref appliedCostMultiplier, "appliedCostMultiplier", 1f);
+        }
+
         /// <summary>
         /// All three hooks may run for one session. EnsureAppliedFromSettings skips an unchanged
         /// multiplier, so the costs are scaled at most once.

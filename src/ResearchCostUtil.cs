@@ -14,7 +14,7 @@ namespace CustomResearchSpeed
     /// </summary>
     public static class ResearchCostUtil
     {
-        // Track the multiplier we've already applied to avoid double-application.
+        // Track the multiplier we've already applied to the costs to avoid double-application.
         private static float currentAppliedMultiplier = 1f;
 
         // ---------- Reflection: find the ACTUAL progress container field ----------
@@ -78,7 +78,9 @@ namespace CustomResearchSpeed
             foreach (var def in DefDatabase<ResearchProjectDef>.AllDefsListForReading)
                 def.baseCost = (def.baseCost / currentAppliedMultiplier) * newMultiplier;
 
-            // 2) Runtime progress container
+            // 2) Runtime progress container. It is saved already scaled, so it is divided by the
+            // multiplier that its game keeps in the save.
+            var component = Current.Game.GetComponent<CustomResearchSpeed_GameComponent>();
             var progressField = FindProgressField();
             object container = progressField?.GetValue(rm);
 
@@ -87,13 +89,13 @@ namespace CustomResearchSpeed
                 // Keys are copied first, because assigning while enumerating Keys throws.
                 var keys = dictD.Keys.ToList();
                 foreach (var def in keys)
-                    dictD[def] = (dictD[def] / currentAppliedMultiplier) * newMultiplier;
+                    dictD[def] = (dictD[def] / component.appliedCostMultiplier) * newMultiplier;
             }
             else if (container is DefMap<ResearchProjectDef, float> defMap)
             {
                 // A DefMap is indexed by def rather than enumerated, so every def is visited.
                 foreach (var def in DefDatabase<ResearchProjectDef>.AllDefsListForReading)
-                    defMap[def] = (defMap[def] / currentAppliedMultiplier) * newMultiplier;
+                    defMap[def] = (defMap[def] / component.appliedCostMultiplier) * newMultiplier;
             }
             else if (container is IDictionary idict)
             {
@@ -104,7 +106,7 @@ namespace CustomResearchSpeed
                 {
                     // This unboxing cast requires the stored values to be floats.
                     float v = (float)idict[kObj];
-                    idict[kObj] = (v / currentAppliedMultiplier) * newMultiplier;
+                    idict[kObj] = (v / component.appliedCostMultiplier) * newMultiplier;
                 }
             }
 
@@ -134,6 +136,7 @@ namespace CustomResearchSpeed
             // Recorded only after scaling. For example, going from 2 to 0.5 turns a cost of 2000
             // into 2000 / 2 * 0.5 = 500.
             currentAppliedMultiplier = newMultiplier;
+            component.appliedCostMultiplier = newMultiplier;
 
             // Nudge any systems that cache derived values
             rm.ReapplyAllMods();
@@ -141,8 +144,10 @@ namespace CustomResearchSpeed
 
         public static void EnsureAppliedFromSettings(float desired)
         {
-            // The tolerance absorbs float noise from the settings round-trip.
-            if (Math.Abs(desired - currentAppliedMultiplier) > 0.0001f)
+            // The tolerance absorbs float noise from the settings round-trip. A loaded game's progress
+            // may be scaled by another multiplier than the costs.
+            var component = Current.Game.GetComponent<CustomResearchSpeed_GameComponent>();
+            if (Math.Abs(desired - currentAppliedMultiplier) > 0.0001f || Math.Abs(desired - component.appliedCostMultiplier) > 0.0001f)
                 ApplyMultiplier(desired);
         }
     }

@@ -137,7 +137,33 @@ namespace Verse
 
         public void InitNewGame() => Start(c => c.StartedNewGame());
 
-        public void LoadGame() => Start(c => c.LoadedGame());
+        public T GetComponent<T>() where T : GameComponent => components.OfType<T>().FirstOrDefault();
+
+        /// <summary>What a save file holds: each project's progress and each component's data.</summary>
+        public XElement Save()
+        {
+            Scribe_Values.saving = new XElement("savegame");
+            foreach (var proj in DefDatabase<ResearchProjectDef>.AllDefsListForReading)
+                Scribe_Values.saving.Add(new XElement(proj.defName, researchManager.GetProgress(proj)));
+            components.ForEach(c => c.ExposeData());
+            var save = Scribe_Values.saving;
+            Scribe_Values.saving = null;
+            return save;
+        }
+
+        /// <summary>Loads what Save wrote; without a save, the game keeps what it holds.</summary>
+        public void LoadGame(XElement save = null)
+        {
+            if (save != null)
+            {
+                foreach (var proj in DefDatabase<ResearchProjectDef>.AllDefsListForReading)
+                    researchManager.AddProgress(proj, (float?)save.Element(proj.defName) ?? 0f);
+                Scribe_Values.loading = save;
+                components.ForEach(c => c.ExposeData());
+                Scribe_Values.loading = null;
+            }
+            Start(c => c.LoadedGame());
+        }
 
         private void Start(Action<GameComponent> hook)
         {
@@ -150,6 +176,8 @@ namespace Verse
 
     public abstract class GameComponent
     {
+        public virtual void ExposeData() { }
+
         public virtual void FinalizeInit() { }
 
         public virtual void LoadedGame() { }

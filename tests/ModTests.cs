@@ -110,6 +110,7 @@ namespace CustomResearchSpeed.Tests
         [Fact]
         public void StartedGameTakesSavedCostMultiplierOnce()
         {
+            var savedAt1 = game.Save();
             Current.ProgramState = ProgramState.Entry;
             Settings.researchCostMultiplier = 2f;
             mod.WriteSettings();
@@ -120,6 +121,17 @@ namespace CustomResearchSpeed.Tests
             Assert.Equal(2000f, finished.baseCost);
             started.LoadGame();
             Assert.Equal(2000f, finished.baseCost);
+
+            var loaded = new Game();
+            loaded.LoadGame(savedAt1);
+            Assert.Equal(200f, loaded.researchManager.GetProgress(partDone));
+
+            // Loaded after a restart, when the costs are the defs' own again.
+            var savedAt2 = loaded.Save();
+            ResearchCostUtil.EnsureAppliedFromSettings(1f);
+            new Game().LoadGame(savedAt2);
+            Assert.Equal(1000f, partDone.baseCost);
+            Assert.Equal(200f, Find.ResearchManager.GetProgress(partDone));
         }
 
         [Fact]
