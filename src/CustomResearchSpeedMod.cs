@@ -110,7 +110,7 @@ namespace CustomResearchSpeed
             });
             // A postfix runs after the original value is computed, so the multiplier stacks on top
             // of every other factor.
-            harmony.Patch(methodInfo, null, new HarmonyMethod(typeof(CustomResearchSpeedPatch), "Postfix_GetValue"), null, null);
+            harmony.Patch(methodInfo, postfix: new HarmonyMethod(typeof(CustomResearchSpeedPatch), "Postfix_GetValue"));
         }
 
         public static void Postfix_GetValue(StatWorker __instance, ref float __result, StatRequest req, bool applyPostProcess)
